@@ -186,7 +186,12 @@ namespace SurfsharkGuardianNative
                 { "HealthStrictWireGuardOk", "Integralnosc ochrony potwierdzona. Strict tunnel + WireGuard: OK." },
                 { "HealthStrictOk", "Integralnosc ochrony potwierdzona. Strict tunnel: OK, aktywny tryb: {0}." },
                 { "HealthNoVpnOk", "Ochrona bez VPN aktywna. DNS/DoH, Privacy Guard i prywatnosc systemowa sa wlaczone." },
-                { "HealthOk", "Integralnosc ochrony potwierdzona. Tunel, firewall i DNS wygladaja poprawnie." }
+                { "HealthOk", "Integralnosc ochrony potwierdzona. Tunel, firewall i DNS wygladaja poprawnie." },
+                { "ErrorUnknownOption", "Nieznana opcja: {0}." },
+                { "ErrorUnknownVpnProvider", "Nieznany profil VPN: {0}. Dostepne profile: {1}." },
+                { "ErrorImportFileMissing", "Nie znaleziono pliku importu: {0}" },
+                { "ErrorImportInvalid", "Plik nie jest poprawnym eksportem ustawien." },
+                { "ErrorOperationBusy", "Trwa inna akcja VPN Guardian. Sprobuj ponownie pozniej." }
             }},
             { "en", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
@@ -329,7 +334,12 @@ namespace SurfsharkGuardianNative
                 { "HealthStrictWireGuardOk", "Protection integrity confirmed. Strict tunnel + WireGuard: OK." },
                 { "HealthStrictOk", "Protection integrity confirmed. Strict tunnel: OK, active mode: {0}." },
                 { "HealthNoVpnOk", "No-VPN protection is active. DNS/DoH, Privacy Guard and system privacy protections are enabled." },
-                { "HealthOk", "Protection integrity confirmed. Tunnel, firewall and DNS look correct." }
+                { "HealthOk", "Protection integrity confirmed. Tunnel, firewall and DNS look correct." },
+                { "ErrorUnknownOption", "Unknown option: {0}." },
+                { "ErrorUnknownVpnProvider", "Unknown VPN profile: {0}. Valid profiles: {1}." },
+                { "ErrorImportFileMissing", "The import file was not found: {0}" },
+                { "ErrorImportInvalid", "The file is not a valid settings export." },
+                { "ErrorOperationBusy", "Another VPN Guardian action is still running. Try again later." }
             }},
             { "de", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
@@ -472,7 +482,12 @@ namespace SurfsharkGuardianNative
                 { "HealthStrictWireGuardOk", "Schutzintegritaet bestaetigt. Strict tunnel + WireGuard: OK." },
                 { "HealthStrictOk", "Schutzintegritaet bestaetigt. Strict tunnel: OK, aktiver Modus: {0}." },
                 { "HealthNoVpnOk", "Schutz ohne VPN ist aktiv. DNS/DoH, Privacy Guard und System-Privatsphaere sind aktiviert." },
-                { "HealthOk", "Schutzintegritaet bestaetigt. Tunnel, Firewall und DNS sehen korrekt aus." }
+                { "HealthOk", "Schutzintegritaet bestaetigt. Tunnel, Firewall und DNS sehen korrekt aus." },
+                { "ErrorUnknownOption", "Unbekannte Option: {0}." },
+                { "ErrorUnknownVpnProvider", "Unbekanntes VPN-Profil: {0}. Gueltige Profile: {1}." },
+                { "ErrorImportFileMissing", "Die Importdatei wurde nicht gefunden: {0}" },
+                { "ErrorImportInvalid", "Die Datei ist kein gueltiger Export der Einstellungen." },
+                { "ErrorOperationBusy", "Eine andere Aktion von VPN Guardian laeuft noch. Bitte spaeter erneut versuchen." }
             }}
         };
 

@@ -20,9 +20,15 @@ namespace SurfsharkGuardianNative
         static void Main(string[] args)
         {
             // MainModule can be null, in which case the WinForms executable path is used instead.
+            // Under Mono (mono, mono-service) MainModule is the runtime, not this program's file,
+            // so the assembly's own location is taken then.
             var exePath = Process.GetCurrentProcess().MainModule == null
                 ? Application.ExecutablePath
                 : Process.GetCurrentProcess().MainModule.FileName;
+            if (!string.Equals(System.IO.Path.GetFileName(exePath), System.IO.Path.GetFileName(typeof(Program).Assembly.Location), StringComparison.OrdinalIgnoreCase))
+            {
+                exePath = typeof(Program).Assembly.Location;
+            }
             var app = new GuardianApplication(exePath);
 
             try
@@ -318,7 +324,7 @@ namespace SurfsharkGuardianNative
             }
         }
 
-        private static void TrySetHighPriority()
+        internal static void TrySetHighPriority()
         {
             try
             {
@@ -359,7 +365,7 @@ namespace SurfsharkGuardianNative
         /// positional values after a flag keep their slot. Tokens with spaces or quotes are wrapped
         /// and inner quotes escaped, e.g. a b"c becomes "a b\"c".
         /// </summary>
-        private static string QuoteArgument(string arg)
+        internal static string QuoteArgument(string arg)
         {
             if (string.IsNullOrEmpty(arg))
             {
