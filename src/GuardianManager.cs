@@ -114,6 +114,7 @@ namespace SurfsharkGuardianNative
                 throw new ArgumentException(string.Format(Text("ErrorUnknownOption"), name));
             }
 
+            bool repaired = false;
             RunLocked(delegate
             {
                 GuardianState state = LoadState();
@@ -146,12 +147,27 @@ namespace SurfsharkGuardianNative
                 else if (state.ProtectionEnabled && !ProtectionNeutralOptions.Any(neutral => string.Equals(neutral, option, StringComparison.OrdinalIgnoreCase)))
                 {
                     EnableCore(false);
+                    repaired = true;
                 }
             });
+            RefreshChecksAfterRepair(repaired);
+        }
+
+        /// <summary>
+        /// The repair path ends, as RepairProtection does, with a full status, so that the checks
+        /// GetFastStatus copies describe the protection just applied.
+        /// </summary>
+        private void RefreshChecksAfterRepair(bool repaired)
+        {
+            if (repaired)
+            {
+                GetStatus();
+            }
         }
 
         public void SetVpnProvider(string providerId)
         {
+            bool repaired = false;
             RunLocked(delegate
             {
                 GuardianConfig config = LoadConfig();
@@ -184,8 +200,10 @@ namespace SurfsharkGuardianNative
                 if (state.ProtectionEnabled)
                 {
                     EnableCore(false);
+                    repaired = true;
                 }
             });
+            RefreshChecksAfterRepair(repaired);
         }
 
         public void SetLanguage(string languageCode)

@@ -60,6 +60,9 @@ namespace SurfsharkGuardianNative.Tests
                 Assert.Equal(full.FirewallHealthy, fast.FirewallHealthy);
                 Assert.Equal(full.HealthSummary, fast.HealthSummary);
                 Assert.True(fast.SurfsharkConnected);
+
+                host.Manager.SetOption("EnableParanoidMode", true);
+                Assert.True(host.Manager.GetFastStatus().ParanoidModeHealthy);
             }
         }
 
