@@ -668,17 +668,10 @@ namespace SurfsharkGuardianNative
                 Attempt(errors, "Firewall profiles", () => RunPowerShellChecked("Set-NetFirewallProfile -Profile Domain,Private,Public -DefaultOutboundAction Allow"));
                 foreach (string alias in connection.PhysicalInterfaces)
                 {
-                    Attempt(errors, "DNS " + alias, () => RunChecked("netsh.exe", "interface ipv4 set dnsservers name=" + NetshQuote(alias) + " source=dhcp"));
+                    Attempt(errors, "DNS " + alias, () => SetDnsServers(alias, "dhcp", null));
                 }
 
-                Attempt(errors, "DoH", delegate
-                {
-                    Dictionary<string, bool> entries = ReadDohEntries();
-                    foreach (string server in config.BootstrapDnsProviders.SelectMany(ServersOf).Distinct().Where(entries.ContainsKey))
-                    {
-                        RunChecked("netsh.exe", "dns delete encryption server=" + server);
-                    }
-                });
+                Attempt(errors, "DoH", () => DeleteDohEntries(config.BootstrapDnsProviders.SelectMany(ServersOf)));
                 WriteLog("WARNING", "Emergency internet restore: protection and auto-enable are off, outbound traffic is allowed and DNS uses DHCP." + (errors.Count > 0 ? " Problems: " + string.Join("; ", errors) : string.Empty));
             });
             return GetStatus();
@@ -976,18 +969,10 @@ namespace SurfsharkGuardianNative
             List<string> servers = state.ActiveSecureDnsServers;
             foreach (string alias in interfaces.Where(alias => servers.Count > 0))
             {
-                RunChecked("netsh.exe", "interface ipv4 set dnsservers name=" + NetshQuote(alias) + " source=static address=" + servers[0] + " register=primary validate=no");
-                for (int i = 1; i < servers.Count; i++)
-                {
-                    RunChecked("netsh.exe", "interface ipv4 add dnsservers name=" + NetshQuote(alias) + " address=" + servers[i] + " index=" + (i + 1) + " validate=no");
-                }
+                SetDnsServers(alias, "static", servers);
             }
 
-            Dictionary<string, bool> entries = ReadDohEntries();
-            foreach (string server in previousServers.Concat(servers).Distinct().Where(entries.ContainsKey))
-            {
-                RunChecked("netsh.exe", "dns delete encryption server=" + server);
-            }
+            DeleteDohEntries(previousServers.Concat(servers));
 
             foreach (string server in servers)
             {
@@ -1012,22 +997,7 @@ namespace SurfsharkGuardianNative
             {
                 foreach (DnsBackupEntry entry in backup)
                 {
-                    Attempt(errors, "DNS " + entry.InterfaceAlias, delegate
-                    {
-                        List<string> servers = entry.Servers ?? new List<string>();
-                        string name = "name=" + NetshQuote(entry.InterfaceAlias);
-                        if (string.Equals(entry.Mode, "dhcp", StringComparison.OrdinalIgnoreCase))
-                        {
-                            RunChecked("netsh.exe", "interface ipv4 set dnsservers " + name + " source=dhcp");
-                            return;
-                        }
-
-                        RunChecked("netsh.exe", "interface ipv4 set dnsservers " + name + " source=static address=" + (servers.Count > 0 ? servers[0] : "none") + " register=primary validate=no");
-                        for (int i = 1; i < servers.Count; i++)
-                        {
-                            RunChecked("netsh.exe", "interface ipv4 add dnsservers " + name + " address=" + servers[i] + " index=" + (i + 1) + " validate=no");
-                        }
-                    });
+                    Attempt(errors, "DNS " + entry.InterfaceAlias, () => SetDnsServers(entry.InterfaceAlias, entry.Mode, entry.Servers));
                 }
 
                 if (errors.Count == 0)
@@ -1037,14 +1007,7 @@ namespace SurfsharkGuardianNative
             }
 
             int failures = errors.Count;
-            Attempt(errors, "DoH", delegate
-            {
-                Dictionary<string, bool> entries = ReadDohEntries();
-                foreach (string server in state.ActiveSecureDnsServers.Where(entries.ContainsKey))
-                {
-                    RunChecked("netsh.exe", "dns delete encryption server=" + server);
-                }
-            });
+            Attempt(errors, "DoH", () => DeleteDohEntries(state.ActiveSecureDnsServers));
             if (errors.Count == failures)
             {
                 state.ActiveSecureDnsProviders = new List<string>();
@@ -1052,6 +1015,38 @@ namespace SurfsharkGuardianNative
             }
 
             return errors;
+        }
+
+        /// <summary>
+        /// DHCP DNS for mode "dhcp"; otherwise the servers in order (none when the list is empty).
+        /// </summary>
+        private static void SetDnsServers(string alias, string mode, List<string> servers)
+        {
+            string name = "interface ipv4 set dnsservers name=" + NetshQuote(alias);
+            if (string.Equals(mode, "dhcp", StringComparison.OrdinalIgnoreCase))
+            {
+                RunChecked("netsh.exe", name + " source=dhcp");
+                return;
+            }
+
+            servers = servers ?? new List<string>();
+            RunChecked("netsh.exe", name + " source=static address=" + (servers.Count > 0 ? servers[0] : "none") + " register=primary validate=no");
+            for (int i = 1; i < servers.Count; i++)
+            {
+                RunChecked("netsh.exe", "interface ipv4 add dnsservers name=" + NetshQuote(alias) + " address=" + servers[i] + " index=" + (i + 1) + " validate=no");
+            }
+        }
+
+        /// <summary>
+        /// Deletes the DoH entries of those servers that have one.
+        /// </summary>
+        private void DeleteDohEntries(IEnumerable<string> servers)
+        {
+            Dictionary<string, bool> entries = ReadDohEntries();
+            foreach (string server in servers.Distinct(StringComparer.OrdinalIgnoreCase).Where(entries.ContainsKey))
+            {
+                RunChecked("netsh.exe", "dns delete encryption server=" + server);
+            }
         }
 
         /// <summary>
@@ -1213,13 +1208,17 @@ namespace SurfsharkGuardianNative
         /// <summary>
         /// A name ending in '*' matches every service that starts with the rest, ignoring case.
         /// </summary>
+        private static bool ServiceMatches(string serviceName, string pattern)
+        {
+            return pattern.EndsWith("*", StringComparison.Ordinal)
+                ? serviceName.StartsWith(pattern.Substring(0, pattern.Length - 1), StringComparison.OrdinalIgnoreCase)
+                : string.Equals(serviceName, pattern, StringComparison.OrdinalIgnoreCase);
+        }
+
         private static bool ServiceRunning(Dictionary<string, string> services, IEnumerable<string> patterns)
         {
             return services != null && patterns.Any(pattern => services.Any(service =>
-                string.Equals(service.Value, "RUNNING", StringComparison.OrdinalIgnoreCase)
-                && (pattern.EndsWith("*", StringComparison.Ordinal)
-                    ? service.Key.StartsWith(pattern.Substring(0, pattern.Length - 1), StringComparison.OrdinalIgnoreCase)
-                    : string.Equals(service.Key, pattern, StringComparison.OrdinalIgnoreCase))));
+                string.Equals(service.Value, "RUNNING", StringComparison.OrdinalIgnoreCase) && ServiceMatches(service.Key, pattern)));
         }
 
         private static bool IsRunning(Dictionary<string, string> services, string name)
@@ -1718,9 +1717,10 @@ namespace SurfsharkGuardianNative
                 RunLocked(delegate
                 {
                     GuardianState current = LoadState();
+                    VpnProviderProfile currentProfile = GetSelectedProfile(config, current);
                     if (current.ProtectionEnabled)
                     {
-                        ApplyFirewall(current, GetSelectedProfile(config, current), ReadConnection(current, GetSelectedProfile(config, current), true));
+                        ApplyFirewall(current, currentProfile, ReadConnection(current, currentProfile, true));
                     }
                 });
                 return;
@@ -2003,9 +2003,7 @@ namespace SurfsharkGuardianNative
                 Dictionary<string, string> services = ReadServices();
                 return string.Join(Environment.NewLine, profile.ServiceNames.Concat(profile.WireGuardServiceNames).Distinct(StringComparer.OrdinalIgnoreCase).Select(pattern =>
                 {
-                    string[] found = services.Where(service => pattern.EndsWith("*", StringComparison.Ordinal)
-                            ? service.Key.StartsWith(pattern.Substring(0, pattern.Length - 1), StringComparison.OrdinalIgnoreCase)
-                            : string.Equals(service.Key, pattern, StringComparison.OrdinalIgnoreCase))
+                    string[] found = services.Where(service => ServiceMatches(service.Key, pattern))
                         .Select(service => service.Key + " " + service.Value).ToArray();
                     return pattern + ": " + (found.Length == 0 ? "not installed" : string.Join(", ", found));
                 }).ToArray());
