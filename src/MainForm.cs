@@ -376,11 +376,13 @@ namespace SurfsharkGuardianNative
             Resize += (s, e) => { if (WindowState == FormWindowState.Minimized) Hide(); };
             // Closing is in two stages. A normal close (X button, Alt+F4) only hides the window to
             // the tray. A real close needs allowRealClose, which only RequestExitFromTray sets. If
-            // an action is still running, the close is cancelled and both flags are reset, so the
-            // next X click hides again instead of exiting.
+            // an action is still running, the close is cancelled, both flags are reset and the
+            // refresh timer runs again, so the next X click hides again instead of exiting. A
+            // Windows logoff or shutdown always closes for real, at once.
             FormClosing += (s, e) =>
             {
-                if (!allowRealClose)
+                bool sessionEnding = e.CloseReason == CloseReason.WindowsShutDown;
+                if (!allowRealClose && !sessionEnding)
                 {
                     e.Cancel = true;
                     Hide();
@@ -388,11 +390,12 @@ namespace SurfsharkGuardianNative
                     return;
                 }
 
-                if (IsBusy())
+                if (IsBusy() && !sessionEnding)
                 {
                     e.Cancel = true;
                     exitingFromTray = false;
                     allowRealClose = false;
+                    refreshTimer.Start();
                     MessageBox.Show(
                         T("CloseBusy"),
                         "VPN Guardian",
@@ -709,8 +712,8 @@ namespace SurfsharkGuardianNative
                         if (blocksExit)
                         {
                             ClearPendingUserAction();
+                            pendingProtectionState = null;
                         }
-                        pendingProtectionState = null;
                         RefreshView(status);
                         if (afterSuccess != null)
                         {
@@ -731,10 +734,10 @@ namespace SurfsharkGuardianNative
                         if (blocksExit)
                         {
                             ClearPendingUserAction();
+                            pendingProtectionState = null;
                         }
-                        pendingProtectionState = null;
-                        detailsLabel.Text = ex.Message;
                         TryRefreshStatusAfterFailure();
+                        detailsLabel.Text = ex.Message;
                         if (showErrors)
                         {
                             MessageBox.Show(ex.Message, "VPN Guardian", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1113,7 +1116,8 @@ namespace SurfsharkGuardianNative
 
         /// <summary>
         /// Called on the UI thread after a failure. It makes a synchronous fast-status call and
-        /// ignores any error, so the original exception message stays in the details line.
+        /// ignores any error; the caller then puts the original exception message in the details
+        /// line.
         /// </summary>
         private void TryRefreshStatusAfterFailure()
         {
@@ -1443,15 +1447,13 @@ namespace SurfsharkGuardianNative
         }
 
         /// <summary>
-        /// The refresh timer is stopped first so no new background refresh can take the busy slot
-        /// while exit is decided. An exit-blocking action refuses the exit. A plain background
-        /// refresh only delays it: a pool thread polls every 150 ms and closes the form once the
-        /// slot is free.
+        /// An exit-blocking action refuses the exit, and the refresh timer keeps running. Otherwise
+        /// the timer is stopped so no new background refresh can take the busy slot while exit is
+        /// decided. A plain background refresh only delays it: a pool thread polls every 150 ms and
+        /// closes the form once the slot is free.
         /// </summary>
         private void RequestExitFromTray()
         {
-            refreshTimer.Stop();
-
             if (IsExitBlocked())
             {
                 MessageBox.Show(
@@ -1461,6 +1463,8 @@ namespace SurfsharkGuardianNative
                     MessageBoxIcon.Information);
                 return;
             }
+
+            refreshTimer.Stop();
 
             if (IsBusy())
             {

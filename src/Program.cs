@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -363,7 +364,8 @@ namespace SurfsharkGuardianNative
         /// <summary>
         /// Rebuilds one command-line token for the elevated relaunch. Empty input becomes "" so
         /// positional values after a flag keep their slot. Tokens with spaces or quotes are wrapped
-        /// and inner quotes escaped, e.g. a b"c becomes "a b\"c".
+        /// and inner quotes escaped, e.g. a b"c becomes "a b\"c"; backslashes before a quote or the
+        /// closing quote are doubled, so a b\ becomes "a b\\".
         /// </summary>
         internal static string QuoteArgument(string arg)
         {
@@ -375,7 +377,8 @@ namespace SurfsharkGuardianNative
             {
                 return arg;
             }
-            return "\"" + arg.Replace("\"", "\\\"") + "\"";
+            string escaped = Regex.Replace(arg, @"(\\*)""", "$1$1\\\"");
+            return "\"" + Regex.Replace(escaped, @"(\\+)\z", "$1$1") + "\"";
         }
     }
 

@@ -1,6 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 namespace SurfsharkGuardianNative.Tests
 {
@@ -124,6 +130,40 @@ namespace SurfsharkGuardianNative.Tests
                 Assert.True(status.MonitorTaskPresent);
                 host.Manager.HandleGuiExit();
                 Assert.Contains("Window closed", host.Log);
+            }
+        }
+
+        [Fact]
+        public void AnExitRefusedWhileAnActionRunsKeepsTheWindowRefreshing()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+            {
+                // The display ends by itself 5 s after its last client, this process, is gone.
+                Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -terminate 5") { UseShellExecute = false, RedirectStandardOutput = true });
+                Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+            }
+
+            using (TestHost host = new TestHost())
+            using (MainForm form = new MainForm(host.App, false))
+            using (Timer answer = new Timer { Interval = 300 })
+            {
+                // The refresh runs as after the first load, an exit-blocking action holds the slot,
+                // and the refusal's message box is answered by the answer timer.
+                BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+                Timer refresh = (Timer)typeof(MainForm).GetField("refreshTimer", flags).GetValue(form);
+                refresh.Start();
+                Assert.True((bool)typeof(MainForm).GetMethod("TryEnterBusy", flags).Invoke(form, new object[] { true }));
+                answer.Tick += (sender, args) =>
+                {
+                    foreach (Form messageBox in Application.OpenForms.Cast<Form>().Where(open => open != form).ToArray())
+                    {
+                        messageBox.Close();
+                    }
+                };
+                answer.Start();
+
+                typeof(MainForm).GetMethod("RequestExitFromTray", flags).Invoke(form, null);
+                Assert.True(refresh.Enabled);
             }
         }
     }
