@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using Microsoft.Win32;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 namespace SurfsharkGuardianNative
 {

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
-using System.Security.Principal;
-using System.ServiceProcess;
-using System.Threading;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace SurfsharkGuardianNative
 {

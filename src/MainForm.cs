@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
 
@@ -1719,7 +1718,7 @@ namespace SurfsharkGuardianNative
 
             public override string ToString()
             {
-            return Name;
+                return Name;
             }
         }
 

@@ -1,9 +1,6 @@
-using Microsoft.Win32;
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
@@ -254,7 +251,7 @@ namespace SurfsharkGuardianNative
             // The mutex is created already owned and kept in a static field so it stays alive for
             // the whole GUI session; a second GUI instance finds it existing and exits quietly
             // with code 0.
-            guiMutex = new System.Threading.Mutex(true, "SurfsharkGuardianNativeGui", out createdNew);
+            guiMutex = new Mutex(true, "SurfsharkGuardianNativeGui", out createdNew);
             if (!createdNew)
             {
                 Environment.Exit(0);

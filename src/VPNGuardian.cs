@@ -1,11 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.ServiceProcess;
-using System.Net.Sockets;
-using System.Security.Principal;
-using System.Timers;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace SurfsharkGuardianNative
 {
