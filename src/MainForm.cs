@@ -65,7 +65,7 @@ namespace SurfsharkGuardianNative
         private bool refreshing;
         private bool allowRealClose;
         private bool exitingFromTray;
-        private int backgroundBusyFlag;
+        private int busyFlag;
         private int exitBlockingBusyFlag;
         private int pendingUserActionFlag;
         private bool? pendingProtectionState;
@@ -606,7 +606,7 @@ namespace SurfsharkGuardianNative
         }
 
         /// <summary>
-        /// Core scheduler. Only one manager action runs at a time, guarded by backgroundBusyFlag.
+        /// Core scheduler. Only one manager action runs at a time, guarded by busyFlag.
         /// With waitForTurn, a pool thread polls every 150 ms until the slot is free. Without it,
         /// the request is dropped when the slot is taken. blocksExit marks the action as one that
         /// must finish before the app may exit, and also as a user action that clears the pending
@@ -1063,7 +1063,7 @@ namespace SurfsharkGuardianNative
         /// </summary>
         private bool TryEnterBusy(bool blocksExit)
         {
-            if (Interlocked.CompareExchange(ref backgroundBusyFlag, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref busyFlag, 1, 0) != 0)
             {
                 return false;
             }
@@ -1087,13 +1087,13 @@ namespace SurfsharkGuardianNative
                 Interlocked.Exchange(ref exitBlockingBusyFlag, 0);
             }
 
-            Interlocked.Exchange(ref backgroundBusyFlag, 0);
+            Interlocked.Exchange(ref busyFlag, 0);
         }
 
         private bool IsBusy()
         {
             // CompareExchange(0, 0) is used as an atomic read; it never changes the value.
-            return Interlocked.CompareExchange(ref backgroundBusyFlag, 0, 0) != 0;
+            return Interlocked.CompareExchange(ref busyFlag, 0, 0) != 0;
         }
 
         /// <summary>
