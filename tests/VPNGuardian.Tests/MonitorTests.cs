@@ -59,7 +59,7 @@ namespace SurfsharkGuardianNative.Tests
             {
                 host.Manager.EnableProtection();
                 Assert.Equal("RUNNING", host.Service("SurfsharkGuardianMonitor")["state"]);
-                TestHost.WaitFor(() => host.Log.Contains("Monitor started (boot enforce)."), 20);
+                TestHost.WaitFor(() => host.Log.Contains("Protection enabled by the monitor"), 20);
 
                 host.Manager.DisableProtection();
                 Assert.Equal("STOPPED", host.Service("SurfsharkGuardianMonitor")["state"]);
